@@ -177,13 +177,13 @@ namespace Melretro.Newsfeed.Service
                         // waits and reads the setting again.
                         if (!string.IsNullOrEmpty(memoryOptimized))
                         {
-                            ProcessBase.SetDbConnection(
+                            Melretro.Newsfeed.Core.ProcessBase.SetDbConnection(
                                 new PulseConnectionString(memoryOptimized),
                                 DatabaseConnectionType.Pooled);
 
                             // Any exception while getting ActiveSqlConnection sends the loop to
                             // the retry wait.
-                            using (SqlConnection connection = ProcessBase.ActiveSqlConnection)
+                            using (SqlConnection connection = Melretro.Newsfeed.Core.ProcessBase.ActiveSqlConnection)
                             {
                             }
 
@@ -259,7 +259,7 @@ namespace Melretro.Newsfeed.Service
 
         void OnConnectionStringChanged(PulseConnectionString newValue)
         {
-            ProcessBase.SetDbConnection(newValue,
+            Melretro.Newsfeed.Core.ProcessBase.SetDbConnection(newValue,
                 DatabaseConnectionType.Pooled);
 
             // A new valid connection string makes the service usable so we don't want to continue to wait to establish the

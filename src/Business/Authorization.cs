@@ -6,7 +6,6 @@ using System.Security.Principal;
 using TracerX;
 
 using Melretro.Newsfeed.Core;
-using Melretro.Newsfeed.Exceptions;
 using Melretro.Newsfeed.Shared;
 using Melretro.Newsfeed.Shared.DataModel;
 using Melretro.Newsfeed.Shared.Security;

@@ -2,9 +2,7 @@ using System.Net.Mail;
 using System.Net.Mime;
 using TracerX;
 using Melretro.Newsfeed.Core;
-using Melretro.Newsfeed.Exceptions;
 using Melretro.Newsfeed.Shared.DataModel;
-using Melretro.Newsfeed.Shared.DataModel.CustomHeadlineData;
 using Melretro.Newsfeed.Shared.Interface;
 
 namespace Melretro.Newsfeed.Service.Business

@@ -979,7 +979,7 @@ namespace Melretro.Newsfeed.Service.Business
                     return;
                 }
 
-                app = ProcessReadOnly.GetDirectoryObject(status.ApplicationId);
+                app = ProcessReadOnly.GetDirectoryObject(status.ApplicationId, true);
                 if (app == null)
                 {
                     Log.Warn("Unable to locate app for status update notification");
@@ -1323,7 +1323,7 @@ namespace Melretro.Newsfeed.Service.Business
         {
             using (TracerX.Logger.CallEnder p = Log.InfoCall())
             {
-                var user = ProcessReadOnly.GetDirectoryObject(userId);
+                var user = ProcessReadOnly.GetDirectoryObject(userId, true);
                 foreach (var email in emailAddresses)
                 {
                     var message = new MailMessage();

@@ -10,7 +10,6 @@ using Melretro.Newsfeed.Core;
 using Melretro.Newsfeed.Core.Database;
 using Melretro.Newsfeed.Core.DataModel;
 using Melretro.Newsfeed.Shared.DataModel;
-using Melretro.Newsfeed.Shared.DataModel.LDAP;
 using TracerX;
 using Wintellect.PowerCollections.Pulse;
 using System.Globalization;
@@ -501,6 +500,46 @@ namespace Melretro.Newsfeed.Service.Business
             }
             return assets;
         }
+
+        /// <summary>
+        /// Returns the assets of an application, or only the given one.
+        /// </summary>
+        /// <typeparam name="T">The type of Asset object to use.</typeparam>
+        /// <param name="appId">The application of the assets.</param>
+        /// <param name="assetId">The asset to return (null returns all assets of the application).</param>
+        internal static List<T> GetApplicationAssets<T>(int appId, int? assetId) where T : Asset, new()
+        {
+            Dictionary<string, IDataParameter> parms = GetSPParameterSet(GetApplicationAssetProc);
+            parms["@AppId"].Value = appId;
+            if (assetId != null)
+            {
+                parms["@AssetId"].Value = assetId.Value;
+            }
+            List<T> assets = new List<T>();
+            using (SqlDataReader reader = (SqlDataReader)ExecuteDataReader(GetApplicationAssetProc, CommandType.StoredProcedure, parms))
+            {
+                while (reader.Read())
+                {
+                    T asset = new T();
+                    asset.Id = reader.GetInt32(0);
+                    asset.Name = reader.GetString(1);
+                    asset.ShortName = reader.GetString(2);
+                    if (!reader.IsDBNull(3))
+                    {
+                        asset.Alias = reader.GetString(3);
+                    }
+                    asset.IsDisabled = reader.GetBoolean(4);
+                    asset.IsDeleted = reader.GetBoolean(5);
+                    if (!reader.IsDBNull(6))
+                    {
+                        asset.OwnerId = reader.GetInt32(6);
+                    }
+                    asset.ImageId = reader.GetInt32(7);
+                    assets.Add(asset);
+                }
+            }
+            return assets;
+        }
         #endregion ApplicationAPIs
 
         #region Admin APIs
@@ -682,6 +721,39 @@ namespace Melretro.Newsfeed.Service.Business
                 }
             }
             return followers;
+        }
+
+        /// <summary>
+        /// Load the collection of objects a user follows.
+        /// </summary>
+        /// <typeparam name="T">The type of Following object to use.</typeparam>
+        /// <param name="userId">The user whose followings we want.</param>
+        /// <returns>The objects the user follows.</returns>
+        internal static List<T> GetFollowings<T>(int? userId) where T : Following, new()
+        {
+            Dictionary<string, IDataParameter> parms = GetSPParameterSet(GetFollowingsProc);
+            if (userId != null)
+            {
+                parms["@UserId"].Value = userId.Value;
+            }
+            List<T> followings = new List<T>();
+            using (SqlDataReader reader = (SqlDataReader)ExecuteDataReader(GetFollowingsProc, CommandType.StoredProcedure, parms))
+            {
+                while (reader.Read())
+                {
+                    T following = new T();
+                    following.UserId = reader.GetInt32(0);
+                    following.ObjectId = reader.GetInt32(1);
+                    following.ObjectName = reader.GetString(2);
+                    if (!reader.IsDBNull(3))
+                    {
+                        following.ObjectAlias = reader.GetString(3);
+                    }
+                    following.ObjectImageId = reader.GetInt32(4);
+                    followings.Add(following);
+                }
+            }
+            return followings;
         }
         #endregion        
 

@@ -196,6 +196,8 @@ namespace Melretro.Newsfeed.Service.RemotingService
                     setting.ConnectionString = cs;
                 }
                 cfg.Save();
+                // Mono reads connection-string settings from the applicationSettings section.
+                ChangeApplicationSetting("PulseConnectionString", cs);
 
                 ConfigurationManager.RefreshSection(section.SectionInformation.Name);
                 Settings.Default.Upgrade();

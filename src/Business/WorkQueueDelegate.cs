@@ -1,0 +1,7 @@
+namespace Melretro.Newsfeed.Service.Business
+{
+    /// <summary>
+    /// An item of a DelegateWorkQueue.
+    /// </summary>
+    public delegate void WorkQueueDelegate();
+}
