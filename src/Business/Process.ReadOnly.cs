@@ -192,7 +192,7 @@ namespace Melretro.Newsfeed.Service.Business
             parms["@Page"].Value = page;
             if (pageSize != null)
             {
-                parms["PageSize"].Value = pageSize.Value;
+                parms["@PageSize"].Value = pageSize.Value;
             }
 
             List<T> result = new List<T>();
@@ -339,8 +339,31 @@ namespace Melretro.Newsfeed.Service.Business
             {
                 parms["@Email"].Value = emailFilter;
             }
+            parms["@Page"].Value = startPage;
+            parms["@PageSize"].Value = pageSize;
 
             List<T> users = new List<T>();
+            using (SqlDataReader reader = (SqlDataReader)ExecuteDataReader(GetUserProc, CommandType.StoredProcedure, parms))
+            {
+                while (reader.Read())
+                {
+                    var user = new T();
+                    user.Id = reader.GetInt32(0);
+                    user.Name = reader.GetString(1);
+                    user.ShortName = reader.GetString(2);
+                    user.Alias = reader.IsDBNull(3) ? null : reader.GetString(3);
+                    user.FirstName = reader.GetString(4);
+                    user.LastName = reader.GetString(5);
+                    user.IsDisabled = reader.GetBoolean(6);
+                    user.IsDeleted = reader.GetBoolean(7);
+                    user.Title = reader.IsDBNull(8) ? null : reader.GetString(8);
+                    user.WorkPhone = reader.IsDBNull(9) ? null : reader.GetString(9);
+                    user.MobilePhone = reader.IsDBNull(10) ? null : reader.GetString(10);
+                    user.ImageId = reader.GetInt32(11);
+                    CacheDirectoryObject(user);
+                    users.Add(user);
+                }
+            }
             returnedUsers = users.Count;
             return users;
         }

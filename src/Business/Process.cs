@@ -646,6 +646,8 @@ namespace Melretro.Newsfeed.Service.Business
                         sb.Remove(j, 1);
                         sb.Remove(i, 4);
                     }
+                    // The next search runs on the rewritten text, as in FixupFreeFormMentions.
+                    text = sb.ToString();
                 }
             }
             mentions = l;

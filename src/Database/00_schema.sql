@@ -90,7 +90,8 @@ CREATE TABLE dbo.ApplicationUser (
     UpdatedUTC timestamp NOT NULL DEFAULT (now() AT TIME ZONE 'utc'),
     PRIMARY KEY (AppId, UserId)
 );
-CREATE UNIQUE INDEX ApplicationUser_AppUser ON dbo.ApplicationUser (AppId, lower(AppUser));
+-- not unique: several newsfeed users may sign in with one account of an application (p_GetMappedUser lists them)
+CREATE INDEX ApplicationUser_AppUser ON dbo.ApplicationUser (AppId, lower(AppUser));
 
 -- SIDs shredded from ApplicationUser.SidXML
 CREATE TABLE dbo.ApplicationUserSid (

@@ -339,7 +339,7 @@ BEGIN
             FROM dbo.Users u JOIN dbo.DirectoryObject d ON d.Id = u.Id
             LEFT JOIN dbo.ApplicationUser au ON au.UserId = u.Id AND au.AppId = v_id AND lower(au.AppUser) = lower(v_email)
             WHERE lower(d.Name) = lower(v_email) OR au.UserId IS NOT NULL OR d.Id = v_id
-            ORDER BY CASE WHEN lower(d.Name) = lower(v_email) THEN 0 WHEN au.UserId IS NOT NULL THEN 1 ELSE 2 END
+            ORDER BY CASE WHEN lower(d.Name) = lower(v_email) THEN 0 WHEN au.UserId IS NOT NULL THEN 1 ELSE 2 END, d.Id
             LIMIT 1;
     END IF;
 END;

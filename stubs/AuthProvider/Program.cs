@@ -62,8 +62,8 @@ namespace AuthProviderStandIn
             foreach (string line in File.ReadAllLines(accountsFile))
             {
                 string[] fields = line.Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
-                if (fields.Length == 3 && !fields[0].StartsWith("#"))
-                    accounts[fields[0]] = new Account { Password = fields[1], IsAdmin = bool.Parse(fields[2]) };
+                if (fields.Length >= 3 && !fields[0].StartsWith("#"))
+                    accounts[fields[0]] = new Account { Password = fields[1], IsAdmin = bool.Parse(fields[2]), Roles = fields.Length > 3 ? fields[3].Split(',') : null };
             }
         }
 
@@ -105,7 +105,7 @@ namespace AuthProviderStandIn
             Account account;
             if (name == null || !accounts.TryGetValue(name, out account) || (password != null && password != account.Password))
                 throw new AuthenticationException("Unknown account or wrong password: " + name);
-            return new SQLdmPrincipal(new SQLdmIdentity(name, account.IsAdmin), null);
+            return new SQLdmPrincipal(new SQLdmIdentity(name, account.IsAdmin), account.Roles);
         }
 
         /// <summary>
@@ -136,6 +136,7 @@ namespace AuthProviderStandIn
         {
             public string Password;
             public bool IsAdmin;
+            public string[] Roles;
         }
     }
 }

@@ -55,13 +55,15 @@ namespace Melretro.Newsfeed.Shared.Security
             return roles.Contains(role, StringComparer.OrdinalIgnoreCase);
         }
 
-        /// <summary>The roles as an XML document: &lt;Roles&gt;&lt;Role&gt;name&lt;/Role&gt;...&lt;/Roles&gt;.</summary>
+        /// <summary>
+        /// The roles as the SID XML p_UpdateApplicationUserSids shreds: &lt;Roles&gt;&lt;Role Sid="role" /&gt;...&lt;/Roles&gt;.
+        /// </summary>
         public string GetRoleXml()
         {
             StringBuilder xml = new StringBuilder("<Roles>");
             foreach (string role in roles)
             {
-                xml.Append("<Role>").Append(SecurityElement.Escape(role)).Append("</Role>");
+                xml.Append("<Role Sid=\"").Append(SecurityElement.Escape(role)).Append("\" />");
             }
             return xml.Append("</Roles>").ToString();
         }
