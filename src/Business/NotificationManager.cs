@@ -288,7 +288,7 @@ namespace Melretro.Newsfeed.Service.Business
         /// Sends each activity to its formatter. Activities not listed here are marked
         /// NotImplemented and get no mail.
         /// </summary>
-        private void FormatNotification(Notification notification)
+        internal void FormatNotification(Notification notification)
         {
             switch (notification.Activity)
             {

@@ -1065,6 +1065,20 @@ namespace Melretro.Newsfeed.Service.RemotingService
         {
             using (Log.InfoCall("TestNotification"))
             {
+                // Built as the mail loop reads a row (the target is the wall). Id 0 matches no stored
+                // notification, so the status reported for it changes nothing.
+                Func<int, IDirectoryObject> get = id => ProcessReadOnly.GetDirectoryObject(id, true);
+                Func<IDirectoryObject, string> name = o => string.IsNullOrEmpty(o.Alias) ? o.Name : o.Alias;
+                IDirectoryObject source = get(sourceId), target = get(targetId), recipient = get(recipientId);
+                NotificationManager.Instance.FormatNotification(new Notification
+                {
+                    Activity = activity == ActivityType.Story ? NotificationActivity.PostOnYourWall
+                        : activity == ActivityType.Comment ? NotificationActivity.CommentOnYourPost : NotificationActivity.AppUpdateStatus,
+                    SourceId = sourceId, SourceName = name(source),
+                    TargetId = targetId, TargetName = name(target), WallId = targetId, WallName = name(target),
+                    RecipientId = recipientId, RecipientName = name(recipient), RecipientEmail = recipient.Name,
+                    PostId = postId, CommentId = commentId
+                });
             }
         }
 
