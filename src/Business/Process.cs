@@ -1313,11 +1313,11 @@ namespace Melretro.Newsfeed.Service.Business
                         Email = reader.GetString(0)
                     });
                 }
-                // Notifications are queued only if at least one invitation was stored. The queue
-                // receives the full input list and message, not just the accepted rows.
+                // Notifications are queued only if at least one invitation was stored, and only for the
+                // addresses that were stored.
                 if (invitations.Count > 0)
                 {
-                    NotificationManager.Instance.EnqueueInvitations(userId, email, message);
+                    NotificationManager.Instance.EnqueueInvitations(userId, invitations.ConvertAll(i => i.Email), message);
                 }
                 return invitations;
             }

@@ -165,16 +165,20 @@ namespace Melretro.Newsfeed.Tests
         public void AddInvitation_MailsEachInvitee_ThenGetAndDeleteInvitations()
         {
             Service.Config.SetSmtpConfiguration(Sink("newsfeed@example.com"));
-            User user = Users(1)[0];
+            User[] users = Users(2);
+            User user = users[0], member = users[1];
             string[] invited = { Service.Unique("inv") + "@example.com", Service.Unique("inv") + "@example.com" };
-            List<Invitation> added = Newsfeed.AddInvitation(user.Id, invited, "Come & see");
+            // A blank entry is left out and a member is not invited: only the stored addresses are mailed.
+            List<Invitation> added = Newsfeed.AddInvitation(user.Id, new[] { invited[0], "  ", member.Name, invited[1] }, "Come & see");
             Assert.Equal(invited.OrderBy(e => e), added.Select(i => i.Email).OrderBy(e => e));
             foreach (string email in invited)
             {
                 string mail = WaitForMail(email, 20);
                 Assert.Equal(user.FirstName + " " + user.LastName + " has invited you to join the Melretro Newsfeed", Header(mail, "Subject"));
                 Assert.Contains("Come &amp; see", mail);
+                Assert.Single(Mails(email));
             }
+            Assert.Empty(Mails(member.Name));
 
             Assert.Equal(invited.OrderBy(e => e), Newsfeed.GetInvitations(user.Id, null).Select(i => i.Email).OrderBy(e => e));
             Assert.Equal(user.Id, Newsfeed.GetInvitations(null, invited[1].ToUpperInvariant()).Single().UserId);
