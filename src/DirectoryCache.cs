@@ -40,6 +40,15 @@ namespace Melretro.Newsfeed.Service
             }
 
             IDirectoryObject obj;
+            int other;
+            // If the new name belongs to another id, DuplicateName is thrown before anything is
+            // removed, so the entry for key stays.
+            if (this.namecache.TryGetValue(value.Name, out other) && other != key)
+            {
+                throw new ProcessException(
+                    ProcessExceptionType.DuplicateName,
+                    string.Format("Duplicate name ({0}) in directory cache", value.Name));
+            }
             // Replacing an id first drops its old name, so an object can be renamed under the same
             // id.
             if (this.idcache.TryGetValue(key, out obj))
@@ -47,14 +56,6 @@ namespace Melretro.Newsfeed.Service
                 // Remove both 
                 this.idcache.Remove(key);
                 this.namecache.Remove(obj.Name);
-            }
-            // If the new name belongs to another id, DuplicateName is thrown and the old entry for
-            // key stays removed.
-            if (this.namecache.ContainsKey(value.Name))
-            {
-                throw new ProcessException(
-                    ProcessExceptionType.DuplicateName,
-                    string.Format("Duplicate name ({0}) in directory cache", value.Name));
             }
 
             // Save both.
@@ -169,11 +170,8 @@ namespace Melretro.Newsfeed.Service
 
         public bool Remove(KeyValuePair<int, IDirectoryObject> item)
         {
-            // The key and the item's Name are removed separately, whether or not they belong to
-            // the same stored entry.
-            bool retVal = this.idcache.Remove(item.Key);
-            this.namecache.Remove(item.Value.Name);
-            return retVal;
+            // Removing by id drops the name stored for that id, keeping both maps in step.
+            return this.Remove(item.Key);
         }
 
         public IEnumerator<KeyValuePair<int, IDirectoryObject>> GetEnumerator()

@@ -158,7 +158,8 @@ namespace Melretro.Newsfeed.Service.Business
         public static IPrincipal AuthenticateUser(int applicationId, string applicationUser, string email, out int uid)
         {
             // Confirms the email belongs to the application, then asks that application's endpoint
-            // to validate the account name. No password is checked here.
+            // to validate the account name, which must be the account mapped to the email. No
+            // password is checked here.
             using (Log.InfoCall("AuthenticateUser"))
             {
                 IPrincipal principal = null;
@@ -178,6 +179,8 @@ namespace Melretro.Newsfeed.Service.Business
                     Uri endpoint = application.EndPoint;
                     IApplicationExec appServ = Broker.GetServiceReference<IApplicationExec>(endpoint);
                     principal = (IPrincipal)appServ.Execute(null, "validate-user", applicationUser);
+                    if (!String.Equals(principal.Identity.Name, user.UserName, StringComparison.OrdinalIgnoreCase))
+                        throw new AuthenticationException(String.Format("User with email '{0}' is not application user '{1}'", email, applicationUser));
                 }
                 catch (Exception ex)
                 {

@@ -83,7 +83,7 @@ namespace Melretro.Newsfeed.Service.Business
             builder.Append("      <td style=\"vertical-align: top; width: 390px;\">");
             builder.Append("          <table class=\"notification\" style=\"width: 100%;\">");
             builder.AppendFormat("        <tr><td><span class=\"namelink\" >{0}</span></td></tr>", WebUtility.HtmlEncode(name));
-            builder.AppendFormat("        <tr><td><a src=\"mailto:{0}\">{0}</a></td></tr>", WebUtility.HtmlEncode(email));
+            builder.AppendFormat("        <tr><td><a href=\"mailto:{0}\">{0}</a></td></tr>", WebUtility.HtmlEncode(email));
             builder.Append("          </table>");
             builder.Append("</table>");
 
@@ -432,7 +432,7 @@ namespace Melretro.Newsfeed.Service.Business
         internal static object GetFooter(Notification notification)
         {
             StringBuilder builder = new StringBuilder();
-            builder.AppendFormat("<span class='footer'>This notification was sent to <a src=\"mailto:{0}\">{0}</a>.", WebUtility.HtmlEncode(notification.RecipientEmail));
+            builder.AppendFormat("<span class='footer'>This notification was sent to <a href=\"mailto:{0}\">{0}</a>.", WebUtility.HtmlEncode(notification.RecipientEmail));
             // everything but this...
             switch (notification.Activity)
             {

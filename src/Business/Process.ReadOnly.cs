@@ -456,7 +456,7 @@ namespace Melretro.Newsfeed.Service.Business
             parms["@AppId"].Value = applicationId;
             if (userId != null)
             {
-                parms["UserId"].Value = userId.Value;
+                parms["@UserId"].Value = userId.Value;
             }
             if (!string.IsNullOrWhiteSpace(email))
             {
@@ -1273,7 +1273,7 @@ namespace Melretro.Newsfeed.Service.Business
                             }
                             break;
                         default:
-                            Log.WarnFormat("Directory object with unknown type '{0}' found - skipping.", objectType);
+                            Log.WarnFormat("Directory object with unknown type '{0}' found - skipping.", selectType);
                             continue;
                     }
                     directoryObject.Id = reader.GetInt32(0);
@@ -2535,9 +2535,9 @@ namespace Melretro.Newsfeed.Service.Business
                 else
                 {
                     int comment_id = reader.GetInt32(0);
-                    // The first column is matched against the cached story's CommentId and then
-                    // used as the key into storyMap.
-                    if ((story != null && story.CommentId == comment_id) || storyMap.TryGetValue(comment_id, out story))
+                    // The first column is the post id: matched against the cached story's PostId and
+                    // then used as the key into storyMap.
+                    if ((story != null && story.PostId == comment_id) || storyMap.TryGetValue(comment_id, out story))
                     {
                         story.AddFollower(reader.GetInt32(1));
                     }

@@ -153,8 +153,14 @@ namespace Melretro.Newsfeed.Service.Business
         {
             StringBuilder change = new StringBuilder();
 
-            // The owner comparison dereferences oldObject before the null fallback below, so
-            // callers pass a loaded object here.
+            if (oldObject == null)
+            {
+                oldObject = ProcessReadOnly.GetDirectoryObject(directoryObject.Id, true);
+                if (oldObject == null)
+                {
+                    return null;
+                }
+            }
             if (oldObject.OwnerId != null)
             {
                 var oldOwner = ProcessReadOnly.GetDirectoryObject((int)oldObject.OwnerId, true);
@@ -180,14 +186,6 @@ namespace Melretro.Newsfeed.Service.Business
                 }
             }
 
-            if (oldObject == null)
-            {
-                oldObject = ProcessReadOnly.GetDirectoryObject(directoryObject.Id, true);
-                if (oldObject == null)
-                {
-                    return null;
-                }
-            }
             // Alias and ShortName are compared with Equals on the old values, so those old values
             // are expected to be non-null.
             if (!oldObject.Alias.Equals(directoryObject.Alias))
@@ -347,7 +345,7 @@ namespace Melretro.Newsfeed.Service.Business
             }
 
             // The cast gives null if the id does not belong to a User, and
-            // GetDirectoryObjectChangeDescription then dereferences it.
+            // GetDirectoryObjectChangeDescription then loads the object itself.
             var oldUser = ProcessReadOnly.GetDirectoryObject(newUser.Id, true) as User;
 
             Dictionary<string, IDataParameter> parameters = GetSPParameterSet(UpdateUserProc);

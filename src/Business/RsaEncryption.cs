@@ -19,7 +19,7 @@ namespace Melretro.Newsfeed.Service.Business
         static RsaEncryption()
         {
             sync = new object();
-            serviceKey = new RSACryptoServiceProvider(1024);    // 1024 bits.
+            serviceKey = new RSACryptoServiceProvider(2048);    // 2048 bits.
         }
         internal static string GetPublicKey()
         {
@@ -41,7 +41,7 @@ namespace Melretro.Newsfeed.Service.Business
             lock (sync)
             {
                 // The true argument selects OAEP padding. Senders must use OAEP as well, and with
-                // a 1024-bit key that limits input to 86 bytes.
+                // a 2048-bit key that limits input to 214 bytes.
                 decrypted_bytes = serviceKey.Decrypt(encrypted_bytes, true);
             }
             return decrypted_bytes;

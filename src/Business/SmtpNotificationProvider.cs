@@ -126,8 +126,14 @@ namespace Melretro.Newsfeed.Service.Business
             // had.
             if (_providerAddress != null && _config != null)
             {
-                // Replaces _client through ref only when host, port or credentials differ.
-                GetClient(config, ref _client);
+                // Replaces the client only when host, port or credentials differ. It is built aside
+                // and swapped under the lock, so the worker never sees it null or mid-send.
+                lock (_sync)
+                {
+                    SmtpClient client = _client;
+                    GetClient(config, ref client);
+                    _client = client;
+                }
             }
         }
 
@@ -361,9 +367,9 @@ namespace Melretro.Newsfeed.Service.Business
         }
 
         /// <summary>
-        /// Keeps the given client while host, port and authentication match. Timeout and
-        /// credentials are compared only when authentication is required. LoginTimeout is in
-        /// seconds, so 30 becomes 30000 ms.
+        /// Keeps the given client while host, port and authentication match, else disposes it and
+        /// builds another. Timeout and credentials are compared only when authentication is
+        /// required. LoginTimeout is in seconds, so 30 becomes 30000 ms.
         /// </summary>
         public static SmtpClient GetClient(SmtpConfiguration config, ref SmtpClient client)
         {
@@ -372,6 +378,7 @@ namespace Melretro.Newsfeed.Service.Business
                 if (!client.Host.Equals(config.SmtpServer) || client.Port != config.SmtpServerPort
                     || config.RequiresAuthentication != (client.Credentials != null))
                 {
+                    client.Dispose();
                     client = null;
                 }
                 else if (config.RequiresAuthentication)
@@ -380,6 +387,7 @@ namespace Melretro.Newsfeed.Service.Business
                     if (!cred.UserName.Equals(config.UserName) || !cred.Password.Equals(config.Password)
                         || client.Timeout != config.LoginTimeout * 1000)
                     {
+                        client.Dispose();
                         client = null;
                     }
                 }
@@ -432,7 +440,9 @@ namespace Melretro.Newsfeed.Service.Business
                     {
                         if (i + 1 < items.Length)
                         {
-                            // Missing separator.
+                            // Missing separator. The piece can't be split, so the next address
+                            // starts afresh.
+                            sb.Length = 0;
                             throw new System.IO.InvalidDataException();
                         }
                         else
@@ -445,12 +455,14 @@ namespace Melretro.Newsfeed.Service.Business
 
                     // Strip off any separator to complete an address.
                     sb.Append(items[i].Substring(0, i2));
-                    addressCollection.Add(new MailAddress(sb.ToString()));
+                    string address = sb.ToString();
 
                     sb.Length = 0;
 
-                    // Save the current string if there is any additional.
+                    // Save the current string if there is any additional, before the address is
+                    // checked, so a bad address is not carried into the next one.
                     sb.Append(items[i].Substring(i2 + 1));
+                    addressCollection.Add(new MailAddress(address));
                 }
                 catch (Exception)
                 {

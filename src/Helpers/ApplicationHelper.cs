@@ -18,7 +18,7 @@ namespace Melretro.Newsfeed.Service.Helpers
 
             if (type.IsEnum)
             {
-                FieldInfo fieldInfo = type.GetField(Enum.GetName(type, o));
+                FieldInfo fieldInfo = type.GetField(Enum.GetName(type, o) ?? string.Empty);
 
                 if (fieldInfo != null)
                 {

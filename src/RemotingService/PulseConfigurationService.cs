@@ -103,10 +103,10 @@ namespace Melretro.Newsfeed.Service.RemotingService
 
             cfg.Save();
 
-            // Saving only writes the file. Refreshing the section makes the next read go back to
-            // disk, and Upgrade ends by reloading Settings.Default, so the new value is visible
-            // without a restart.
-            ConfigurationManager.RefreshSection(appSettings.SectionInformation.Name);
+            // Saving only writes the file. Refreshing the section by its grouped path makes the next
+            // read go back to disk, and Upgrade ends by reloading Settings.Default, so the new value
+            // is visible without a restart.
+            ConfigurationManager.RefreshSection(appSettings.SectionInformation.SectionName);
             Settings.Default.Upgrade();
         }
 

@@ -119,7 +119,18 @@ namespace Melretro.Newsfeed.Service.RemotingService
                     throw new AuthenticationException("Principal is not a supported type.");
                 }
 
-                principal = new PulsePrincipal(principal, userId, applicationId, email);
+                // The application confirms the account: the principal must name the account that is mapped
+                // to the email, and the application's own principal, not the caller's, is mapped.
+                IApplicationExec appServ = Broker.GetServiceReference<IApplicationExec>(application.EndPoint);
+                IPrincipal validated = (IPrincipal)appServ.Execute(null, "validate-user", applicationUser);
+                if (!string.Equals(validated.Identity.Name, userInfo.UserName, StringComparison.OrdinalIgnoreCase)
+                    || !string.Equals(principal.Identity.Name, userInfo.UserName, StringComparison.OrdinalIgnoreCase))
+                {
+                    throw new AuthenticationException(string.Format("Principal is not the user of application '{0}' with email '{1}'.",
+                        application.Name, email));
+                }
+
+                principal = new PulsePrincipal(validated, userId, applicationId, email);
                 Authorization.MapPulsePrincipal(userId, applicationId, principal);
 
                 return principal;

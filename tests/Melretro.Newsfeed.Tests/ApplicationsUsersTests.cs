@@ -162,6 +162,10 @@ namespace Melretro.Newsfeed.Tests
             Assert.Equal(new object[] { "Mary Ann O'Neil", "Chief", 3 }, new object[] { mapped.Alias, mapped.Title, mapped.ImageId });
             Assert.StartsWith("MaryAnn.ONeil", mapped.ShortName);
             Assert.Equal(mapped.Id, Newsfeed.GetUsers<User>(app.Id, account).Single().Id);
+            // The mapping is also found by the user's id (read in-process: no remote call passes an id).
+            Service.UseDatabase();
+            ApplicationUser byId = Melretro.Newsfeed.Service.Business.ProcessReadOnly.GetApplicationUser<ApplicationUser>(app.Id, mapped.Id, null);
+            Assert.Equal(new object[] { app.Id, mapped.Id, account }, new object[] { byId.AppId, byId.UserId, byId.UserName });
             // A second user with the same e-mail address is refused.
             Assert.Throws<ApplicationException>(() => AddUser(app.Id, email.ToUpperInvariant(), "Other", "User", Service.Unique("acct")));
         }

@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Security.Cryptography;
 using System.Text;
 using Melretro.Newsfeed.Service.Business;
 using Melretro.Newsfeed.Shared.DataModel;
@@ -69,6 +70,11 @@ namespace Melretro.Newsfeed.Tests
             byte[] encrypted = ClientEncryption.Encrypt(RsaEncryption.GetPublicKey(), password);
             Assert.NotEqual(password, encrypted);
             Assert.Equal(password, RsaEncryption.Decrypt(encrypted));
+            using (RSACryptoServiceProvider key = new RSACryptoServiceProvider())
+            {
+                key.FromXmlString(RsaEncryption.GetPublicKey());
+                Assert.Equal(2048, key.KeySize);
+            }
         }
     }
 }

@@ -16,8 +16,7 @@ namespace Melretro.Newsfeed.Tests
     {
         public DatabaseTests()
         {
-            ProcessBase.SetDbConnection(new PulseConnectionString("Data Source=127.0.0.1,1433;Initial Catalog=MelretroNewsService;User ID=newsfeed;Password=newsfeed"),
-                DatabaseConnectionType.Pooled);
+            Service.UseDatabase();
         }
 
         static Dictionary<string, IDataParameter> Parameters(string procedure, params object[] namesAndValues)

@@ -159,6 +159,11 @@ namespace Melretro.Newsfeed.Tests
             Assert.Equal("Test " + to, Header(mail, "Subject"));
             Assert.Contains(sender, Header(mail, "From"));
             Assert.Contains("\n\nBody of the test", mail);
+
+            // A bad address in the list is left out, and the address after it still gets the mail.
+            string after = Service.Unique("to") + "@example.com";
+            Service.Config.TestSmtpConfiguration(Sink(sender), "nobody@, " + after, "Test " + after, "Body of the test");
+            Assert.Equal("Test " + after, Header(WaitForMail(after, 10), "Subject"));
         }
 
         [Fact]

@@ -1,6 +1,8 @@
 using System;
 using System.Threading;
 
+using Melretro.Newsfeed.Core;
+using Melretro.Newsfeed.Core.Database;
 using Melretro.Newsfeed.Core.Interface;
 using Melretro.Newsfeed.Core.Remoting;
 using Melretro.Newsfeed.Shared.Interface;
@@ -41,6 +43,13 @@ namespace Melretro.Newsfeed.Tests
         public static IPulseConfigurationService Config
         {
             get { return Broker.GetServiceReference<IPulseConfigurationService>(new Uri(Root + typeof(IPulseConfigurationService).FullName)); }
+        }
+
+        /// <summary>Points this process's own database access (lib's ProcessBase) at the service's database.</summary>
+        public static void UseDatabase()
+        {
+            ProcessBase.SetDbConnection(new PulseConnectionString("Data Source=127.0.0.1,1433;Initial Catalog=MelretroNewsService;User ID=newsfeed;Password=newsfeed"),
+                DatabaseConnectionType.Pooled);
         }
 
         /// <summary>A name no other test run uses.</summary>

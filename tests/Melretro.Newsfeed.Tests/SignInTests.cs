@@ -58,7 +58,8 @@ namespace Melretro.Newsfeed.Tests
             Application app = Provider();
             string asset = Service.Unique("signin-asset");
             Service.Newsfeed.ApplicationSyncAssets(app.Id, "<Assets><Asset Name=\"" + asset + "\"><Permission Sid=\"" + MemberRole + "\" Rights=\"3\" /></Asset></Assets>");
-            Service.Newsfeed.AuthenticateUser(app.Id, account, user.Name, new SQLdmPrincipal(new SQLdmIdentity(account, !admin), null));
+            Service.UseDatabase();
+            Melretro.Newsfeed.Service.Business.Authorization.MapPulsePrincipal(user.Id, app.Id, new SQLdmPrincipal(new SQLdmIdentity(account, !admin), null));
 
             PulsePrincipal principal = Assert.IsType<PulsePrincipal>(signIn(user));
             Assert.Equal(user.Id, principal.UserId);
@@ -100,6 +101,17 @@ namespace Melretro.Newsfeed.Tests
             int appId = Provider().Id;
             IPrincipal fromProvider = (IPrincipal)Service.Newsfeed.ApplicationExecute(appId, "validate-user", Member);
             AssertSignsIn(Member, "user-pass", false, u => Service.Newsfeed.AuthenticateUser(appId, Member, u.Name, fromProvider));
+        }
+
+        [Fact]
+        public void AuthenticateUser_RefusesAnAccountThatIsNotTheEmailsUser()
+        {
+            User admin = Mapped(Admin, "admin-pass");
+            Mapped(Member, "user-pass");
+            int appId = Provider().Id;
+            IPrincipal member = (IPrincipal)Service.Newsfeed.ApplicationExecute(appId, "validate-user", Member);
+            Assert.Throws<AuthenticationException>(() => Service.Newsfeed.AuthenticateUser(appId, Member, admin.Name, member));
+            Assert.Throws<AuthenticationException>(() => Service.Newsfeed.AuthenticateUser(appId, Member, admin.Name));
         }
 
         [Fact]
