@@ -171,14 +171,14 @@ namespace Melretro.Newsfeed.Service
                 {
                     try
                     {
-                        string memoryOptimized = Properties.Settings.Default.PulseConnectionString;
+                        string connectionString = Properties.Settings.Default.PulseConnectionString;
 
                         // An empty connection string is not logged as an error. The loop just
                         // waits and reads the setting again.
-                        if (!string.IsNullOrEmpty(memoryOptimized))
+                        if (!string.IsNullOrEmpty(connectionString))
                         {
                             Melretro.Newsfeed.Core.ProcessBase.SetDbConnection(
-                                new PulseConnectionString(memoryOptimized),
+                                new PulseConnectionString(connectionString),
                                 DatabaseConnectionType.Pooled);
 
                             // Any exception while getting ActiveSqlConnection sends the loop to
