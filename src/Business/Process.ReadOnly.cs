@@ -478,14 +478,14 @@ namespace Melretro.Newsfeed.Service.Business
 
         #endregion Directory APIs
 
-        #region Applicathon APIs
+        #region Application APIs
         /// <summary>
         /// Returns an asset if not associated with an application
         /// and all assets for an application with the specified 
         /// user's permissions if an application is specified.
         /// </summary>
         /// <param name="callerId">Needed to filter user rights.</param>
-        /// <param name="applicationId">The Applicathon (i.e. virtual application) of the asset.</param>
+        /// <param name="applicationId">The application (i.e. virtual application) of the asset.</param>
         /// <returns>This does not look up the friendly asset name, a separate call is required.</returns>
         internal static List<ApplicationAsset> GetApplicationAssets(int callerId, int? applicationId)
         {
@@ -1313,12 +1313,12 @@ namespace Melretro.Newsfeed.Service.Business
                     while (reader.Read())
                     {
                         int id = reader.GetInt32(0);
-                        IDirectoryObjectEx par;
+                        IDirectoryObjectEx objectEx;
                         // Rows whose id was not loaded, for example rows beyond the page limit,
                         // are ignored.
-                        if (exMap.TryGetValue(id, out par))
+                        if (exMap.TryGetValue(id, out objectEx))
                         {
-                            par.NotificationCount = reader.GetInt32(1);
+                            objectEx.NotificationCount = reader.GetInt32(1);
                         }
                     }
 
@@ -1328,10 +1328,10 @@ namespace Melretro.Newsfeed.Service.Business
                         while (reader.Read())
                         {
                             int id = reader.GetInt32(0);
-                            IDirectoryObjectEx par;
-                            if (exMap.TryGetValue(id, out par))
+                            IDirectoryObjectEx objectEx;
+                            if (exMap.TryGetValue(id, out objectEx))
                             {
-                                par.BookmarkCount = reader.GetInt32(1);
+                                objectEx.BookmarkCount = reader.GetInt32(1);
                             }
                         }
 
@@ -2534,10 +2534,10 @@ namespace Melretro.Newsfeed.Service.Business
                 }
                 else
                 {
-                    int comment_id = reader.GetInt32(0);
+                    int postId = reader.GetInt32(0);
                     // The first column is the post id: matched against the cached story's PostId and
                     // then used as the key into storyMap.
-                    if ((story != null && story.PostId == comment_id) || storyMap.TryGetValue(comment_id, out story))
+                    if ((story != null && story.PostId == postId) || storyMap.TryGetValue(postId, out story))
                     {
                         story.AddFollower(reader.GetInt32(1));
                     }
@@ -2564,7 +2564,7 @@ namespace Melretro.Newsfeed.Service.Business
                     ActivityCommentMap.Add(story.CommentId, story);
                 }
             }
-            Story story2 = null;
+            Story lastStory = null;
             StoryComment comment = null;
 
             while (reader.Read())
@@ -2579,11 +2579,11 @@ namespace Melretro.Newsfeed.Service.Business
                 }
                 if (ActivityCommentMap != null)
                 {
-                    if ((story2 != null && story2.CommentId == id) || ActivityCommentMap.TryGetValue(id, out story2))
+                    if ((lastStory != null && lastStory.CommentId == id) || ActivityCommentMap.TryGetValue(id, out lastStory))
                     {
-                        if (story2.CommentId == id)
+                        if (lastStory.CommentId == id)
                         {
-                            ((StoryComment) story2).AddLike(fromId);
+                            lastStory.AddLike(fromId);
                         }
                     }
                 }
@@ -2830,19 +2830,19 @@ namespace Melretro.Newsfeed.Service.Business
 
             // The default port and the local machine name are used when no authentication provider
             // is configured.
-            int familyPort = 5166;
-            string familyHost = System.Environment.MachineName;
+            int providerPort = 5166;
+            string providerHost = System.Environment.MachineName;
 
-            System.Uri familylocation = ((new Service.RemotingService.PulseConfigurationService()).GetAuthenticationProvider());
-            if (familylocation != null)
+            System.Uri providerLocation = ((new Service.RemotingService.PulseConfigurationService()).GetAuthenticationProvider());
+            if (providerLocation != null)
             {
                 // A provider configured as localhost keeps the machine name, so it compares equal
                 // to sites that name this host.
-                if (!string.Equals(familylocation.Host, "localhost", StringComparison.CurrentCultureIgnoreCase))
+                if (!string.Equals(providerLocation.Host, "localhost", StringComparison.CurrentCultureIgnoreCase))
                 {
-                    familyHost = familylocation.Host;
+                    providerHost = providerLocation.Host;
                 }
-                familyPort = familylocation.Port;
+                providerPort = providerLocation.Port;
             }
 
             using (SqlDataReader reader = (SqlDataReader)ExecuteDataReader(GetApplicationSummaryProc, CommandType.StoredProcedure, parms))
@@ -2872,10 +2872,10 @@ namespace Melretro.Newsfeed.Service.Business
                     System.Uri siteUri = sum.Application.EndPoint;
                     // Both sides map localhost to the machine name, so an application matches when
                     // its port and host both equal the provider's.
-                    if (siteUri.Port == familyPort)
+                    if (siteUri.Port == providerPort)
                     {
                         string sitehost = siteUri.Host.Equals("localhost", StringComparison.CurrentCultureIgnoreCase) ? System.Environment.MachineName : siteUri.Host;
-                        if (familyHost.Equals(sitehost, StringComparison.CurrentCultureIgnoreCase))
+                        if (providerHost.Equals(sitehost, StringComparison.CurrentCultureIgnoreCase))
                         {
                             sum.IsAuthenticationProvider = true;
                         }
