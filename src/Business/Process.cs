@@ -202,22 +202,22 @@ namespace Melretro.Newsfeed.Service.Business
             }
 
             // Title and phone lines are added only when both the old and the new object are Users.
-            var u1 = oldObject as User;
-            var u2 = directoryObject as User;
-            if (u1 != null && u2 != null)
+            var oldUser = oldObject as User;
+            var newUser = directoryObject as User;
+            if (oldUser != null && newUser != null)
             {
                 string t;
-                t = TestValueChange(u1.Title, u2.Title, "Title changed to {0}\n");
+                t = TestValueChange(oldUser.Title, newUser.Title, "Title changed to {0}\n");
                 if (t != null)
                 {
                     change.Append(t);
                 }
-                t = TestValueChange(u1.WorkPhone, u2.WorkPhone, "Work phone changed to {0}\n");
+                t = TestValueChange(oldUser.WorkPhone, newUser.WorkPhone, "Work phone changed to {0}\n");
                 if (t != null)
                 {
                     change.Append(t);
                 }
-                t = TestValueChange(u1.MobilePhone, u2.MobilePhone, "Mobile phone changed to {0}\n");
+                t = TestValueChange(oldUser.MobilePhone, newUser.MobilePhone, "Mobile phone changed to {0}\n");
                 if (t != null)
                 {
                     change.Append(t);
@@ -398,15 +398,15 @@ namespace Melretro.Newsfeed.Service.Business
                 {
                     throw new ApplicationException(String.Format("A user with a matching email address ({0}) already exists", user.Name));
                 }
-                Dictionary<string, IDataParameter> realUserparameters = GetSPParameterSet(AddUserProc);
-                realUserparameters["@Email"].Value = user.Name;
-                realUserparameters["@ShortName"].Value = user.ShortName;
-                realUserparameters["@FirstName"].Value = user.FirstName;
-                realUserparameters["@LastName"].Value = user.LastName;
-                realUserparameters["@Title"].Value = user.Title;
-                realUserparameters["@WorkPhone"].Value = user.WorkPhone;
-                realUserparameters["@MobilePhone"].Value = user.MobilePhone;
-                realUserparameters["@Id"].Value = DBNull.Value;
+                Dictionary<string, IDataParameter> addUserParameters = GetSPParameterSet(AddUserProc);
+                addUserParameters["@Email"].Value = user.Name;
+                addUserParameters["@ShortName"].Value = user.ShortName;
+                addUserParameters["@FirstName"].Value = user.FirstName;
+                addUserParameters["@LastName"].Value = user.LastName;
+                addUserParameters["@Title"].Value = user.Title;
+                addUserParameters["@WorkPhone"].Value = user.WorkPhone;
+                addUserParameters["@MobilePhone"].Value = user.MobilePhone;
+                addUserParameters["@Id"].Value = DBNull.Value;
                 Dictionary<string, IDataParameter> mapUserParameters = GetSPParameterSet(MapUserProc);
                 mapUserParameters["@AppId"].Value = applicationId;
                 mapUserParameters["@AppUser"].Value = userName;
@@ -414,11 +414,11 @@ namespace Melretro.Newsfeed.Service.Business
                 {
                     // The reader is closed before @Id is read, because SqlClient fills output
                     // parameters only after the result stream is closed.
-                    using (SqlDataReader reader = (SqlDataReader)ExecuteDataReader(AddUserProc, CommandType.StoredProcedure, realUserparameters, CommandBehavior.Default))
+                    using (SqlDataReader reader = (SqlDataReader)ExecuteDataReader(AddUserProc, CommandType.StoredProcedure, addUserParameters, CommandBehavior.Default))
                     {
                         //do nothing
                     }
-                    user.Id = (int)realUserparameters["@Id"].Value;
+                    user.Id = (int)addUserParameters["@Id"].Value;
                     mapUserParameters["@UserId"].Value = user.Id;
                     ExecuteNonQuery(MapUserProc, CommandType.StoredProcedure, mapUserParameters);
                     transactionScope.Complete();
@@ -584,7 +584,7 @@ namespace Melretro.Newsfeed.Service.Business
                 // The procedure decides whether the status becomes a new Post or a Comment on an
                 // existing post. Only a Post gets its application, correlation id and target set.
                 bool isComment = (bool)parameters["@IsComment"].Value;
-                Comment commentInfo = isComment ? new Comment() : (Comment)new Post();
+                Comment commentInfo = isComment ? new Comment() : new Post();
                 commentInfo.PostId = (int)parameters["@PostId"].Value;
                 commentInfo.CommentId = (int)parameters["@CommentId"].Value;
                 commentInfo.UTCPublished = (DateTime)parameters["@Timestamp"].Value;
@@ -732,15 +732,15 @@ namespace Melretro.Newsfeed.Service.Business
         /// <returns>The update story</returns>
         internal static Story AddPost(Post post, bool isInDemoMode = false)
         {
-            List<int> bracketed1;
+            List<int> bracketed;
             List<int> freeForm;
             Dictionary<string, IDataParameter> parameters = GetSPParameterSet(AddUserPostProc);
-            string text = FixupBracketedMentions(post.Text, out bracketed1);
+            string text = FixupBracketedMentions(post.Text, out bracketed);
             text = FixupFreeFormMentions(text, out freeForm);
-            if (bracketed1 != null)
+            if (bracketed != null)
             {
-                bracketed1.Remove(post.FromUserId);
-                if (post.FromUserId != post.ToUserId) bracketed1.Remove(post.ToUserId);
+                bracketed.Remove(post.FromUserId);
+                if (post.FromUserId != post.ToUserId) bracketed.Remove(post.ToUserId);
             }
             if (freeForm != null)
             {
@@ -758,7 +758,7 @@ namespace Melretro.Newsfeed.Service.Business
             parameters["@Importance"].Value = (byte)post.Importance;
             parameters["@Text"].Value = text;
             parameters["@Vars"].Value = post.Vars;
-            parameters["@MentionXML"].Value = GetMentionsInternal(bracketed1, freeForm);
+            parameters["@MentionXML"].Value = GetMentionsInternal(bracketed, freeForm);
 
             Story story = null;
 
@@ -780,12 +780,12 @@ namespace Melretro.Newsfeed.Service.Business
             return story;
         }
 
-        private static string GetMentionsInternal(IEnumerable<int> mentions, IEnumerable<int> mentions2)
+        private static string GetMentionsInternal(IEnumerable<int> bracketedMentions, IEnumerable<int> freeFormMentions)
         {
             List<int> allMentions = null;
-            if (mentions != null)
+            if (bracketedMentions != null)
             {
-                foreach (int n in mentions)
+                foreach (int n in bracketedMentions)
                 {
                     if (allMentions == null)
                     {
@@ -797,9 +797,9 @@ namespace Melretro.Newsfeed.Service.Business
                     }
                 }
             }
-            if (mentions2 != null)
+            if (freeFormMentions != null)
             {
-                foreach (int n in mentions2)
+                foreach (int n in freeFormMentions)
                 {
                     if (allMentions == null)
                     {
@@ -837,11 +837,11 @@ namespace Melretro.Newsfeed.Service.Business
         /// <returns>The update comment with updated Id and timestamps.</returns>
         internal static StoryComment AddComment(Comment comment, bool isInDemoMode = false)
         {
-            List<int> bracketed1;
+            List<int> bracketed;
             List<int> freeForm;
-            string text = FixupBracketedMentions(comment.Text, out bracketed1);
+            string text = FixupBracketedMentions(comment.Text, out bracketed);
             text = FixupFreeFormMentions(text, out freeForm);
-            if (bracketed1 != null) bracketed1.Remove(comment.FromUserId);
+            if (bracketed != null) bracketed.Remove(comment.FromUserId);
             if (freeForm != null) freeForm.Remove(comment.FromUserId);
             Dictionary<string, IDataParameter> parameters = GetSPParameterSet(AddUserCommentProc);
             parameters["@PostId"].Value = comment.PostId;
@@ -849,7 +849,7 @@ namespace Melretro.Newsfeed.Service.Business
             parameters["@Importance"].Value = (byte)comment.Importance;
             parameters["@Text"].Value = text;
             parameters["@Vars"].Value = comment.Vars;
-            parameters["@MentionXML"].Value = GetMentionsInternal(bracketed1, freeForm);
+            parameters["@MentionXML"].Value = GetMentionsInternal(bracketed, freeForm);
 
             StoryComment newComment = null;
 

@@ -172,8 +172,8 @@ namespace Melretro.Newsfeed.Service.RemotingService
                 }
                 if (returnResult is DataSet)
                 {
-                    var table = returnResult as DataSet;
-                    table.RemotingFormat = SerializationFormat.Binary;
+                    var dataSet = returnResult as DataSet;
+                    dataSet.RemotingFormat = SerializationFormat.Binary;
                 }
 
                 return returnResult;
@@ -292,7 +292,7 @@ namespace Melretro.Newsfeed.Service.RemotingService
         {
             using (Log.InfoCall("GetUser(email)"))
             {
-                var result = (Shared.DataModel.User)ProcessReadOnly.GetUser<T>(null, email);
+                var result = ProcessReadOnly.GetUser<T>(null, email);
                 return result;
             }
         }
@@ -307,7 +307,7 @@ namespace Melretro.Newsfeed.Service.RemotingService
         {
             using (Log.InfoCall("GetUser(userId)"))
             {
-                var result = (Shared.DataModel.User)ProcessReadOnly.GetUser<T>(userId, null);
+                var result = ProcessReadOnly.GetUser<T>(userId, null);
                 return result;
             }
         }
