@@ -62,7 +62,7 @@ namespace Melretro.Newsfeed.Service.Business
         /// before any success). The private setter is fed by the change event so running mail uses
         /// the new base URL.
         /// </summary>
-        internal string WebApplicatonBase
+        internal string WebApplicationBase
         {
             get
             {
@@ -112,7 +112,7 @@ namespace Melretro.Newsfeed.Service.Business
 
         private static void OnPulseWebApplicationChanged(string newValue)
         {
-            NotificationManager.Instance.WebApplicatonBase = newValue;
+            NotificationManager.Instance.WebApplicationBase = newValue;
         }
 
         #endregion
@@ -147,7 +147,7 @@ namespace Melretro.Newsfeed.Service.Business
         /// </summary>
         void CheckForNotifications()
         {
-            using (TracerX.Logger.CallEnder p = Log.DebugCall())
+            using (Log.DebugCall())
             {
                 try
                 {
@@ -197,7 +197,7 @@ namespace Melretro.Newsfeed.Service.Business
         /// </summary>
         private void ProcessNotifications(IEnumerable<Pair<bool, Notification>> notifications)
         {
-            using (TracerX.Logger.CallEnder p = Log.VerboseCall())
+            using (Log.VerboseCall())
             {
                 foreach (Pair<bool, Notification> item in notifications)
                 {
@@ -270,7 +270,7 @@ namespace Melretro.Newsfeed.Service.Business
         /// </summary>
         private void UpdateNotifications()
         {
-            using (TracerX.Logger.CallEnder p = Log.VerboseCall())
+            using (Log.VerboseCall())
             {
                 List<Pair<Notification, int>> updates;
                 lock (_sync)
@@ -370,7 +370,7 @@ namespace Melretro.Newsfeed.Service.Business
         /// </summary>
         private void NotifyAcceptInvitation(Notification notification)
         {
-            using (TracerX.Logger.CallEnder p = Log.VerboseCall())
+            using (Log.VerboseCall())
             {
                 var message = new MailMessage();
                 message.To.Add(GetRecipientAddress(notification));
@@ -398,7 +398,7 @@ namespace Melretro.Newsfeed.Service.Business
 
         private void NotifyFollowsYou(Notification notification)
         {
-            using (TracerX.Logger.CallEnder p = Log.VerboseCall())
+            using (Log.VerboseCall())
             {
                 var message = new MailMessage();
                 message.To.Add(GetRecipientAddress(notification));
@@ -416,11 +416,11 @@ namespace Melretro.Newsfeed.Service.Business
                      AlternateView.CreateAlternateViewFromString(
                          string.Format(template, text, footer, profile, style), Encoding.Unicode, "text/html");
                 message.AlternateViews.Add(body);
-                var includesImage = true;
-                // Passing true by ref asks for image data. The profile picture is linked as
+                var defaultImage = true;
+                // Passing true by ref allows the typed fallback image. The profile picture is linked as
                 // "image1", which the template must reference as cid:image1. No header image is
                 // attached on this path.
-                var image = ProcessReadOnly.GetImage(null, notification.SourceId, ref includesImage);
+                var image = ProcessReadOnly.GetImage(null, notification.SourceId, ref defaultImage);
                 AttachImage(body, image, "image1");
 
                 SmtpNotificationProvider.Instance.Enqueue(notification, message);
@@ -430,7 +430,7 @@ namespace Melretro.Newsfeed.Service.Business
 
         private void NotifyFollowsAssetYouOwn(Notification notification)
         {
-            using (TracerX.Logger.CallEnder p = Log.VerboseCall())
+            using (Log.VerboseCall())
             {
                 var message = new MailMessage();
                 message.To.Add(GetRecipientAddress(notification));
@@ -451,8 +451,8 @@ namespace Melretro.Newsfeed.Service.Business
                      AlternateView.CreateAlternateViewFromString(
                          string.Format(template, text, footer, profile, style), Encoding.Unicode, "text/html");
                 message.AlternateViews.Add(body);
-                var includesImage = true;
-                var image = ProcessReadOnly.GetImage(null, notification.SourceId, ref includesImage);
+                var defaultImage = true;
+                var image = ProcessReadOnly.GetImage(null, notification.SourceId, ref defaultImage);
                 AttachImage(body, image, "image1");
 
                 SmtpNotificationProvider.Instance.Enqueue(notification, message);
@@ -462,13 +462,13 @@ namespace Melretro.Newsfeed.Service.Business
 
         private void NotifyPostOnYourWall(Notification notification)
         {
-            using (TracerX.Logger.CallEnder p = Log.VerboseCall())
+            using (Log.VerboseCall())
             {
-                bool includesImage;
+                bool moreComments;
                 // PostId.Value throws when the notification has no post id. The catch in
                 // ProcessNotifications then marks the item Error.
                 var story = ProcessReadOnly.GetStory(0, notification.PostId.Value, notification.CommentId, 0,
-                                                    ActivityFilter.None, out includesImage);
+                                                    ActivityFilter.None, out moreComments);
                 if (story == null)
                 {
                     Log.Warn("Unable to locate status update for notification");
@@ -489,7 +489,7 @@ namespace Melretro.Newsfeed.Service.Business
                 object footer = HtmlMessageFormatter.GetFooter(notification);
                 // In the header, the name is HTML-encoded for the post heading.
                 string post = HtmlMessageFormatter.RenderStory(notification.RecipientId, story, images, string.Format(_const_PostHeading, Encode(notification.SourceName)))
-                              + HtmlMessageFormatter.GetStoryFooter(this.WebApplicatonBase, notification.PostId.Value);
+                              + HtmlMessageFormatter.GetStoryFooter(this.WebApplicationBase, notification.PostId.Value);
                 string style = HtmlMessageFormatter.GetStyle(notification);
                 message.Subject = string.Format("{0} {1}", title, _const_InPulse);
 
@@ -506,11 +506,11 @@ namespace Melretro.Newsfeed.Service.Business
 
         private void NotifyCommentOnYourWall(Notification notification)
         {
-            using (TracerX.Logger.CallEnder p = Log.VerboseCall())
+            using (Log.VerboseCall())
             {
-                bool includesImage;
+                bool moreComments;
                 var story = ProcessReadOnly.GetStory(0, notification.PostId.Value, notification.CommentId, 3,
-                                                    ActivityFilter.None, out includesImage);
+                                                    ActivityFilter.None, out moreComments);
                 if (story == null)
                 {
                     Log.Warn("Unable to locate status update for notification");
@@ -527,7 +527,7 @@ namespace Melretro.Newsfeed.Service.Business
                 string text = Encode(title) + ".";
                 object footer = HtmlMessageFormatter.GetFooter(notification);
                 string post = HtmlMessageFormatter.RenderStory(notification.RecipientId, story, images, _const_StoryHeading)
-                              + HtmlMessageFormatter.GetStoryFooter(this.WebApplicatonBase, notification.PostId.Value);
+                              + HtmlMessageFormatter.GetStoryFooter(this.WebApplicationBase, notification.PostId.Value);
                 string style = HtmlMessageFormatter.GetStyle(notification);
                 message.Subject = string.Format("{0} {1}", title, _const_InPulse);
 
@@ -544,11 +544,11 @@ namespace Melretro.Newsfeed.Service.Business
 
         private void NotifyPostOnWallYouOwn(Notification notification)
         {
-            using (TracerX.Logger.CallEnder p = Log.VerboseCall())
+            using (Log.VerboseCall())
             {
-                bool includesImage;
+                bool moreComments;
                 var story = ProcessReadOnly.GetStory(0, notification.PostId.Value, notification.CommentId, 3,
-                                                    ActivityFilter.None, out includesImage);
+                                                    ActivityFilter.None, out moreComments);
                 if (story == null)
                 {
                     Log.Warn("Unable to locate status update for notification");
@@ -568,7 +568,7 @@ namespace Melretro.Newsfeed.Service.Business
                 string text = Encode(title) + ".";
                 object footer = HtmlMessageFormatter.GetFooter(notification);
                 string post = HtmlMessageFormatter.RenderStory(notification.RecipientId, story, images, string.Format(_const_PostHeading, Encode(notification.SourceName)))
-                              + HtmlMessageFormatter.GetStoryFooter(this.WebApplicatonBase, notification.PostId.Value);
+                              + HtmlMessageFormatter.GetStoryFooter(this.WebApplicationBase, notification.PostId.Value);
                 string style = HtmlMessageFormatter.GetStyle(notification);
                 message.Subject = string.Format("{0} {1}", title, _const_InPulse);
 
@@ -585,11 +585,11 @@ namespace Melretro.Newsfeed.Service.Business
 
         private void NotifyCommentOnWallYouOwn(Notification notification)
         {
-            using (TracerX.Logger.CallEnder p = Log.VerboseCall())
+            using (Log.VerboseCall())
             {
-                bool includesImage;
+                bool moreComments;
                 var story = ProcessReadOnly.GetStory(0, notification.PostId.Value, notification.CommentId, 3,
-                                                    ActivityFilter.None, out includesImage);
+                                                    ActivityFilter.None, out moreComments);
                 if (story == null)
                 {
                     Log.Warn("Unable to locate status update for notification");
@@ -607,7 +607,7 @@ namespace Melretro.Newsfeed.Service.Business
                 string text = Encode(title) + ".";
                 object footer = HtmlMessageFormatter.GetFooter(notification);
                 string post = HtmlMessageFormatter.RenderStory(notification.RecipientId, story, images, _const_StoryHeading)
-                              + HtmlMessageFormatter.GetStoryFooter(this.WebApplicatonBase, notification.PostId.Value);
+                              + HtmlMessageFormatter.GetStoryFooter(this.WebApplicationBase, notification.PostId.Value);
                 string style = HtmlMessageFormatter.GetStyle(notification);
                 message.Subject = string.Format("{0} {1}", title, _const_InPulse);
 
@@ -624,11 +624,11 @@ namespace Melretro.Newsfeed.Service.Business
 
         private void NotifyCommentOnYourPost(Notification notification)
         {
-            using (TracerX.Logger.CallEnder p = Log.VerboseCall())
+            using (Log.VerboseCall())
             {
-                bool includesImage;
+                bool moreComments;
                 var story = ProcessReadOnly.GetStory(0, notification.PostId.Value, notification.CommentId, 3,
-                                                    ActivityFilter.None, out includesImage);
+                                                    ActivityFilter.None, out moreComments);
                 if (story == null)
                 {
                     Log.Warn("Unable to locate status update for notification");
@@ -654,7 +654,7 @@ namespace Melretro.Newsfeed.Service.Business
                     : string.Format(" on {0}'s wall", Encode(notification.WallName)));
                 object footer = HtmlMessageFormatter.GetFooter(notification);
                 string post = HtmlMessageFormatter.RenderStory(notification.RecipientId, story, images, _const_StoryHeading)
-                              + HtmlMessageFormatter.GetStoryFooter(this.WebApplicatonBase, notification.PostId.Value);
+                              + HtmlMessageFormatter.GetStoryFooter(this.WebApplicationBase, notification.PostId.Value);
                 string style = HtmlMessageFormatter.GetStyle(notification);
                 message.Subject = string.Format("{0} {1}", title, _const_InPulse);
 
@@ -671,11 +671,11 @@ namespace Melretro.Newsfeed.Service.Business
 
         private void NotifyCommentAfterYou(Notification notification)
         {
-            using (TracerX.Logger.CallEnder p = Log.VerboseCall())
+            using (Log.VerboseCall())
             {
-                bool includesImage;
+                bool moreComments;
                 var story = ProcessReadOnly.GetStory(0, notification.PostId.Value, notification.CommentId, 3,
-                                                    ActivityFilter.None, out includesImage);
+                                                    ActivityFilter.None, out moreComments);
                 if (story == null)
                 {
                     Log.Warn("Unable to locate status update for notification");
@@ -697,7 +697,7 @@ namespace Melretro.Newsfeed.Service.Business
                 string text = Encode(title) + ".";
                 object footer = HtmlMessageFormatter.GetFooter(notification);
                 string post = HtmlMessageFormatter.RenderStory(notification.RecipientId, story, images, _const_StoryHeading)
-                              + HtmlMessageFormatter.GetStoryFooter(this.WebApplicatonBase, notification.PostId.Value);
+                              + HtmlMessageFormatter.GetStoryFooter(this.WebApplicationBase, notification.PostId.Value);
                 string style = HtmlMessageFormatter.GetStyle(notification);
                 message.Subject = string.Format("{0} {1}", title, _const_InPulse);
 
@@ -713,11 +713,11 @@ namespace Melretro.Newsfeed.Service.Business
 
         private void NotifyCommentOnLikedPost(Notification notification)
         {
-            using (TracerX.Logger.CallEnder p = Log.VerboseCall())
+            using (Log.VerboseCall())
             {
-                bool includesImage;
+                bool moreComments;
                 var story = ProcessReadOnly.GetStory(0, notification.PostId.Value, notification.CommentId, 3,
-                                                    ActivityFilter.None, out includesImage);
+                                                    ActivityFilter.None, out moreComments);
                 if (story == null)
                 {
                     Log.Warn("Unable to locate status update for notification");
@@ -734,7 +734,7 @@ namespace Melretro.Newsfeed.Service.Business
                 string text = Encode(title) + ".";
                 object footer = HtmlMessageFormatter.GetFooter(notification);
                 string post = HtmlMessageFormatter.RenderStory(notification.RecipientId, story, images, _const_StoryHeading)
-                              + HtmlMessageFormatter.GetStoryFooter(this.WebApplicatonBase, notification.PostId.Value);
+                              + HtmlMessageFormatter.GetStoryFooter(this.WebApplicationBase, notification.PostId.Value);
                 string style = HtmlMessageFormatter.GetStyle(notification);
                 message.Subject = string.Format("{0} {1}", title, _const_InPulse);
 
@@ -750,11 +750,11 @@ namespace Melretro.Newsfeed.Service.Business
 
         private void NotifyCommentOnBookmarkedPost(Notification notification)
         {
-            using (TracerX.Logger.CallEnder p = Log.VerboseCall())
+            using (Log.VerboseCall())
             {
-                bool includesImage;
+                bool moreComments;
                 var story = ProcessReadOnly.GetStory(0, notification.PostId.Value, notification.CommentId, 3,
-                                                    ActivityFilter.None, out includesImage);
+                                                    ActivityFilter.None, out moreComments);
                 if (story == null)
                 {
                     Log.Warn("Unable to locate status update for notification");
@@ -771,7 +771,7 @@ namespace Melretro.Newsfeed.Service.Business
                 string text = Encode(title) + ".";
                 object footer = HtmlMessageFormatter.GetFooter(notification);
                 string post = HtmlMessageFormatter.RenderStory(notification.RecipientId, story, images, _const_StoryHeading)
-                              + HtmlMessageFormatter.GetStoryFooter(this.WebApplicatonBase, notification.PostId.Value);
+                              + HtmlMessageFormatter.GetStoryFooter(this.WebApplicationBase, notification.PostId.Value);
                 string style = HtmlMessageFormatter.GetStyle(notification);
                 message.Subject = string.Format("{0} {1}", title, _const_InPulse);
 
@@ -787,11 +787,11 @@ namespace Melretro.Newsfeed.Service.Business
 
         private void NotifyLikesComment(Notification notification)
         {
-            using (TracerX.Logger.CallEnder p = Log.VerboseCall())
+            using (Log.VerboseCall())
             {
-                bool includesImage;
+                bool moreComments;
                 var story = ProcessReadOnly.GetStory(0, notification.PostId.Value, notification.CommentId, 3,
-                                                    ActivityFilter.None, out includesImage);
+                                                    ActivityFilter.None, out moreComments);
                 if (story == null)
                 {
                     Log.Warn("Unable to locate story for notification");
@@ -822,7 +822,7 @@ namespace Melretro.Newsfeed.Service.Business
                     );
                 object footer = HtmlMessageFormatter.GetFooter(notification);
                 string post = HtmlMessageFormatter.RenderStory(notification.RecipientId, story, images, _const_YourPostHeading)
-                              + HtmlMessageFormatter.GetStoryFooter(this.WebApplicatonBase, notification.PostId.Value);
+                              + HtmlMessageFormatter.GetStoryFooter(this.WebApplicationBase, notification.PostId.Value);
                 string style = HtmlMessageFormatter.GetStyle(notification);
                 message.Subject = string.Format("{0} {1}", title, _const_InPulse);
 
@@ -839,11 +839,11 @@ namespace Melretro.Newsfeed.Service.Business
 
         private void NotifyMentionedInPost(Notification notification)
         {
-            using (TracerX.Logger.CallEnder p = Log.VerboseCall())
+            using (Log.VerboseCall())
             {
-                bool includesImage;
+                bool moreComments;
                 var story = ProcessReadOnly.GetStory(0, notification.PostId.Value, notification.CommentId, 3,
-                                                    ActivityFilter.None, out includesImage);
+                                                    ActivityFilter.None, out moreComments);
                 if (story == null)
                 {
                     Log.Warn("Unable to locate status update for notification");
@@ -867,7 +867,7 @@ namespace Melretro.Newsfeed.Service.Business
                 // A mention in the post itself is headed "{name} says:". A mention in a comment
                 // shows the whole story under the neutral heading.
                 string post = HtmlMessageFormatter.RenderStory(notification.RecipientId, story, images, notification.CommentId == null ? string.Format(_const_PostHeading, Encode(notification.SourceName)) : _const_StoryHeading)
-                              + HtmlMessageFormatter.GetStoryFooter(this.WebApplicatonBase, notification.PostId.Value);
+                              + HtmlMessageFormatter.GetStoryFooter(this.WebApplicationBase, notification.PostId.Value);
                 string style = HtmlMessageFormatter.GetStyle(notification);
                 message.Subject = string.Format("{0} mentioned you {1}", notification.SourceName, _const_InPulse);
 
@@ -884,11 +884,11 @@ namespace Melretro.Newsfeed.Service.Business
 
         private void NotifyMentionedOwnedAsset(Notification notification)
         {
-            using (TracerX.Logger.CallEnder p = Log.VerboseCall())
+            using (Log.VerboseCall())
             {
-                bool includesImage;
+                bool moreComments;
                 var story = ProcessReadOnly.GetStory(0, notification.PostId.Value, notification.CommentId, 3,
-                                                    ActivityFilter.None, out includesImage);
+                                                    ActivityFilter.None, out moreComments);
                 if (story == null)
                 {
                     Log.Warn("Unable to locate status update for notification");
@@ -905,7 +905,7 @@ namespace Melretro.Newsfeed.Service.Business
                 string text = String.Format("{0} in a {1} on {2}'s wall.", Encode(title), notification.CommentId == null ? "post" : "comment", Encode(notification.WallName));
                 object footer = HtmlMessageFormatter.GetFooter(notification);
                 string post = HtmlMessageFormatter.RenderStory(notification.RecipientId, story, images, notification.CommentId == null ? string.Format(_const_PostHeading, Encode(notification.SourceName)) : _const_StoryHeading)
-                              + HtmlMessageFormatter.GetStoryFooter(this.WebApplicatonBase, notification.PostId.Value);
+                              + HtmlMessageFormatter.GetStoryFooter(this.WebApplicationBase, notification.PostId.Value);
                 string style = HtmlMessageFormatter.GetStyle(notification);
                 message.Subject = string.Format("{0} {1}", title, _const_InPulse);
 
@@ -921,11 +921,11 @@ namespace Melretro.Newsfeed.Service.Business
 
         private void NotifyCommentMentionedStory(Notification notification)
         {
-            using (TracerX.Logger.CallEnder p = Log.VerboseCall())
+            using (Log.VerboseCall())
             {
-                bool includesImage;
+                bool moreComments;
                 var story = ProcessReadOnly.GetStory(0, notification.PostId.Value, notification.CommentId, 3,
-                                                    ActivityFilter.None, out includesImage);
+                                                    ActivityFilter.None, out moreComments);
                 if (story == null)
                 {
                     Log.Warn("Unable to locate status update for notification");
@@ -943,7 +943,7 @@ namespace Melretro.Newsfeed.Service.Business
                 string text = Encode(title) + ".";
                 object footer = HtmlMessageFormatter.GetFooter(notification);
                 string post = HtmlMessageFormatter.RenderStory(notification.RecipientId, story, images, _const_StoryHeading)
-                              + HtmlMessageFormatter.GetStoryFooter(this.WebApplicatonBase, notification.PostId.Value);
+                              + HtmlMessageFormatter.GetStoryFooter(this.WebApplicationBase, notification.PostId.Value);
                 string style = HtmlMessageFormatter.GetStyle(notification);
                 message.Subject = string.Format("{0} {1}", title, _const_InPulse);
 
@@ -964,15 +964,15 @@ namespace Melretro.Newsfeed.Service.Business
         /// </summary>
         private void NotifyAppUpdateStatus(Notification notification)
         {
-            using (TracerX.Logger.CallEnder p = Log.VerboseCall())
+            using (Log.VerboseCall())
             {
                 Story status = null;
                 StoryComment update = null;
                 IDirectoryObject app = null;
-                bool includesImage;
+                bool moreComments;
 
                 status = ProcessReadOnly.GetStory(0, notification.PostId.Value, 0, ActivityFilter.None,
-                                                    out includesImage);
+                                                    out moreComments);
                 if (status == null)
                 {
                     Log.Warn("Unable to locate status post for notification");
@@ -994,7 +994,7 @@ namespace Melretro.Newsfeed.Service.Business
                     // Asks for one comment only. An empty result leaves update null and is caught
                     // below.
                     comments = ProcessReadOnly.GetStoryComments(notification.CommentId.Value,
-                                                                1, ActivityFilter.None, true, out includesImage);
+                                                                1, ActivityFilter.None, true, out moreComments);
                     if (comments.Count > 0)
                         update = comments[0];
                 }
@@ -1023,7 +1023,7 @@ namespace Melretro.Newsfeed.Service.Business
                 // is not used on this path.
                 string post = string.Format("<table class=\"notification\">{0}</table>",
                     HtmlMessageFormatter.RenderComment(notification.RecipientId, update.PostId, update, false, images, string.Empty))
-                              + HtmlMessageFormatter.GetStoryFooter(this.WebApplicatonBase, notification.PostId.Value);
+                              + HtmlMessageFormatter.GetStoryFooter(this.WebApplicationBase, notification.PostId.Value);
                 string style = HtmlMessageFormatter.GetStyle(notification);
                 message.Subject = string.Format("{0} {1}", title, _const_InPulse);
 
@@ -1039,11 +1039,11 @@ namespace Melretro.Newsfeed.Service.Business
 
         private void NotifyAppUpdateBookmarkedStory(Notification notification)
         {
-            using (TracerX.Logger.CallEnder p = Log.VerboseCall())
+            using (Log.VerboseCall())
             {
-                bool includesImage;
+                bool moreComments;
                 var story = ProcessReadOnly.GetStory(0, notification.PostId.Value, notification.CommentId, 3,
-                                                    ActivityFilter.None, out includesImage);
+                                                    ActivityFilter.None, out moreComments);
                 if (story == null)
                 {
                     Log.Warn("Unable to locate status update for notification");
@@ -1059,7 +1059,7 @@ namespace Melretro.Newsfeed.Service.Business
                 string text = string.Format("{0} updated a story you bookmarked.", Encode(notification.SourceName));
                 object footer = HtmlMessageFormatter.GetFooter(notification);
                 string post = HtmlMessageFormatter.RenderStory(notification.RecipientId, story, images, _const_StoryHeading)
-                              + HtmlMessageFormatter.GetStoryFooter(this.WebApplicatonBase, notification.PostId.Value);
+                              + HtmlMessageFormatter.GetStoryFooter(this.WebApplicationBase, notification.PostId.Value);
                 string style = HtmlMessageFormatter.GetStyle(notification);
                 message.Subject = string.Format("{0} updated a bookmarked status {1}", notification.SourceName, _const_InPulse);
 
@@ -1075,7 +1075,7 @@ namespace Melretro.Newsfeed.Service.Business
 
         private void NotifyChangeFollowedUser(Notification notification)
         {
-            using (TracerX.Logger.CallEnder p = Log.VerboseCall())
+            using (Log.VerboseCall())
             {
                 var message = new MailMessage();
                 message.To.Add(GetRecipientAddress(notification));
@@ -1093,8 +1093,8 @@ namespace Melretro.Newsfeed.Service.Business
                      AlternateView.CreateAlternateViewFromString(
                          string.Format(template, text, footer, profile, style), Encoding.Unicode, "text/html");
                 message.AlternateViews.Add(body);
-                var includesImage = true;
-                var image = ProcessReadOnly.GetImage(null, notification.SourceId, ref includesImage);
+                var defaultImage = true;
+                var image = ProcessReadOnly.GetImage(null, notification.SourceId, ref defaultImage);
                 AttachImage(body, image, "image1");
 
                 SmtpNotificationProvider.Instance.Enqueue(notification, message);
@@ -1103,7 +1103,7 @@ namespace Melretro.Newsfeed.Service.Business
 
         private void NotifyChangeFollowedAsset(Notification notification)
         {
-            using (TracerX.Logger.CallEnder p = Log.VerboseCall())
+            using (Log.VerboseCall())
             {
                 var message = new MailMessage();
                 message.To.Add(GetRecipientAddress(notification));
@@ -1122,8 +1122,8 @@ namespace Melretro.Newsfeed.Service.Business
                      AlternateView.CreateAlternateViewFromString(
                          string.Format(template, text, footer, profile, style), Encoding.Unicode, "text/html");
                 message.AlternateViews.Add(body);
-                var includesImage = true;
-                var image = ProcessReadOnly.GetImage(null, notification.TargetId, ref includesImage);
+                var defaultImage = true;
+                var image = ProcessReadOnly.GetImage(null, notification.TargetId, ref defaultImage);
                 AttachImage(body, image, "image1");
 
                 SmtpNotificationProvider.Instance.Enqueue(notification, message);
@@ -1132,7 +1132,7 @@ namespace Melretro.Newsfeed.Service.Business
 
         private void NotifyChangeAssetOwner(Notification notification)
         {
-            using (TracerX.Logger.CallEnder p = Log.VerboseCall())
+            using (Log.VerboseCall())
             {
                 var message = new MailMessage();
                 message.To.Add(GetRecipientAddress(notification));
@@ -1151,8 +1151,8 @@ namespace Melretro.Newsfeed.Service.Business
                      AlternateView.CreateAlternateViewFromString(
                          string.Format(template, text, footer, profile, style), Encoding.Unicode, "text/html");
                 message.AlternateViews.Add(body);
-                var includesImage = true;
-                var image = ProcessReadOnly.GetImage(null, notification.TargetId, ref includesImage);
+                var defaultImage = true;
+                var image = ProcessReadOnly.GetImage(null, notification.TargetId, ref defaultImage);
                 AttachImage(body, image, "image1");
 
                 SmtpNotificationProvider.Instance.Enqueue(notification, message);
@@ -1161,7 +1161,7 @@ namespace Melretro.Newsfeed.Service.Business
 
         private void NotifyChangeAssetNotOwner(Notification notification)
         {
-            using (TracerX.Logger.CallEnder p = Log.VerboseCall())
+            using (Log.VerboseCall())
             {
                 var message = new MailMessage();
                 message.To.Add(GetRecipientAddress(notification));
@@ -1178,8 +1178,8 @@ namespace Melretro.Newsfeed.Service.Business
                      AlternateView.CreateAlternateViewFromString(
                          string.Format(template, text, footer, profile, style), Encoding.Unicode, "text/html");
                 message.AlternateViews.Add(body);
-                var includesImage = true;
-                var image = ProcessReadOnly.GetImage(null, notification.TargetId, ref includesImage);
+                var defaultImage = true;
+                var image = ProcessReadOnly.GetImage(null, notification.TargetId, ref defaultImage);
                 AttachImage(body, image, "image1");
 
                 SmtpNotificationProvider.Instance.Enqueue(notification, message);
@@ -1201,11 +1201,11 @@ namespace Melretro.Newsfeed.Service.Business
                 AttachImage(view, emailHeaderImage, "pulseheader");
             // Each id is fetched separately. An id whose image comes back null is skipped by
             // AttachImage, which leaves that cid reference without a part.
-            foreach (int imagid in images)
+            foreach (int imageId in images)
             {
-                string cid = cidbase + imagid.ToString();
-                bool includesImage = true;
-                ImageData image = ProcessReadOnly.GetImage(null, imagid, ref includesImage);
+                string cid = cidbase + imageId.ToString();
+                bool defaultImage = true;
+                ImageData image = ProcessReadOnly.GetImage(null, imageId, ref defaultImage);
                 AttachImage(view, image, cid);
             }
         }
@@ -1321,7 +1321,7 @@ namespace Melretro.Newsfeed.Service.Business
         /// </summary>
         internal void EnqueueInvitations(int userId, IEnumerable<string> emailAddresses, string text)
         {
-            using (TracerX.Logger.CallEnder p = Log.InfoCall())
+            using (Log.InfoCall())
             {
                 var user = ProcessReadOnly.GetDirectoryObject(userId, true);
                 foreach (var email in emailAddresses)
