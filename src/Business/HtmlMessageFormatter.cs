@@ -320,8 +320,7 @@ namespace Melretro.Newsfeed.Service.Business
             var bodyTemplate = GetStringResource(resourceName);
             if (string.IsNullOrEmpty(bodyTemplate))
                 return null;
-            var responseMessage = string.Format(bodyTemplate, WebUtility.HtmlEncode(follower.Alias), WebUtility.HtmlEncode(follower.Name), WebUtility.HtmlEncode(followee.Alias));
-            return responseMessage;
+            return string.Format(bodyTemplate, WebUtility.HtmlEncode(follower.Alias), WebUtility.HtmlEncode(follower.Name), WebUtility.HtmlEncode(followee.Alias));
         }
 
         public static MailMessage GetFollowMessage(User follower, ImageData image)
@@ -353,8 +352,7 @@ namespace Melretro.Newsfeed.Service.Business
             var bodyTemplate = GetStringResource(resourceName);
             if (string.IsNullOrEmpty(bodyTemplate))
                 return null;
-            var responseMessage = string.Format(bodyTemplate, WebUtility.HtmlEncode(follower.Alias), WebUtility.HtmlEncode(follower.Name));
-            return responseMessage;
+            return string.Format(bodyTemplate, WebUtility.HtmlEncode(follower.Alias), WebUtility.HtmlEncode(follower.Name));
         }
 
         internal static string GetMimeType(ImageType imageType)

@@ -28,7 +28,7 @@ namespace Melretro.Newsfeed.Service.Business
         private const int NotifyDroppedNoClient = 2;
         private const int NotifyDroppedNoSender = 3;
         private const int NotifyUnexpectedError = -1;
-        private const int NotifySent = 250;
+        private const int NotifySent = (int)SmtpStatusCode.Ok;
 
         /// <summary>
         /// Characters accepted between addresses by ParseAddressesInto.
@@ -317,10 +317,10 @@ namespace Melretro.Newsfeed.Service.Business
 
                 if (sfre.InnerExceptions.Length > 0)
                 {
-                    foreach (SmtpFailedRecipientException search in sfre.InnerExceptions)
+                    foreach (SmtpFailedRecipientException recipientException in sfre.InnerExceptions)
                     {
-                        LogSmtpError(search.Message);
-                        if (IsRetryCode(search.StatusCode))
+                        LogSmtpError(recipientException.Message);
+                        if (IsRetryCode(recipientException.StatusCode))
                         {
                             retry = true;
                         }
@@ -433,10 +433,10 @@ namespace Melretro.Newsfeed.Service.Business
                 try
                 {
                     sb.Append('@');
-                    int i2 = items[i].IndexOfAny(ValidSeparators);
+                    int separatorIndex = items[i].IndexOfAny(ValidSeparators);
                     // A piece with no separator may only be the last one. Otherwise two addresses
                     // would run together.
-                    if (i2 == -1)
+                    if (separatorIndex == -1)
                     {
                         if (i + 1 < items.Length)
                         {
@@ -454,14 +454,14 @@ namespace Melretro.Newsfeed.Service.Business
                     }
 
                     // Strip off any separator to complete an address.
-                    sb.Append(items[i].Substring(0, i2));
+                    sb.Append(items[i].Substring(0, separatorIndex));
                     string address = sb.ToString();
 
                     sb.Length = 0;
 
                     // Save the current string if there is any additional, before the address is
                     // checked, so a bad address is not carried into the next one.
-                    sb.Append(items[i].Substring(i2 + 1));
+                    sb.Append(items[i].Substring(separatorIndex + 1));
                     addressCollection.Add(new MailAddress(address));
                 }
                 catch (Exception)
